@@ -54,7 +54,11 @@ namespace XSOMediaManager
                 Socket.ReconnectionHappened.Subscribe(e => SendXSOMessage());
                 Socket.MessageReceived.Subscribe(msg =>
                 {
-                    if (msg.Text == "forcePushUpdate") SendXSOMessage();
+                    if (msg.Text == "forcePushUpdate")
+                    {
+                        LastMediaUpdate = null;
+                        SendXSOMessage();
+                    }
                 });
 
                 // With -editor no process is watched, so only Ctrl+C ends the helper.
@@ -81,7 +85,7 @@ namespace XSOMediaManager
                 Thread.Sleep(100);
             }
 
-            XSOMainApplication.WaitForExit();
+            while (!XSOMainApplication.HasExited) Thread.Sleep(100);
             exitEvent.Set();
         }
 
@@ -139,9 +143,8 @@ namespace XSOMediaManager
             if (!Socket.IsRunning) return;
             string NewMediaUpdate = JsonSerializer.Serialize(Message);
 
-            // Identical payloads are never resent, so a forcePushUpdate or reconnect with
-            // unchanged media sends nothing; only a change in any field or the cover art gets
-            // through.
+            // Identical payloads are not resent, so a reconnect with unchanged media sends nothing;
+            // a forcePushUpdate forgets the last payload first, so it always gets through.
             if (LastMediaUpdate != NewMediaUpdate)
             {
                 Task.Run(() =>
