@@ -6,6 +6,7 @@ using WindowsMediaController;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Text.Json;
+using System.Runtime.CompilerServices;
 using Windows.Storage.Streams;
 
 namespace XSOMediaManager
@@ -51,7 +52,7 @@ namespace XSOMediaManager
                 mediaManager.OnAnyMediaPropertyChanged += MediaManager_OnAnyMediaPropertyChangedAsync;
                 mediaManager.Start();
 
-                Socket.ReconnectionHappened.Subscribe(e => SendXSOMessage());
+                Socket.ReconnectionHappened.Subscribe(e => { LastMediaUpdate = null; SendXSOMessage(); });
                 Socket.MessageReceived.Subscribe(msg =>
                 {
                     if (msg.Text == "forcePushUpdate")
@@ -130,6 +131,7 @@ namespace XSOMediaManager
             return Convert.ToBase64String(bytes);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void SendXSOMessage()
         {
             XSOMessage Message = new XSOMessage();
@@ -143,8 +145,7 @@ namespace XSOMediaManager
             if (!Socket.IsRunning) return;
             string NewMediaUpdate = JsonSerializer.Serialize(Message);
 
-            // Identical payloads are not resent, so a reconnect with unchanged media sends nothing;
-            // a forcePushUpdate forgets the last payload first, so it always gets through.
+            // Identical payloads are not resent, except after a forcePushUpdate or reconnect.
             if (LastMediaUpdate != NewMediaUpdate)
             {
                 Task.Run(() =>
