@@ -49,7 +49,7 @@ namespace XSOMediaManager
                 Socket.Start();
 
                 mediaManager.OnAnyPlaybackStateChanged += MediaManager_OnAnyPlaybackStateChanged;
-                mediaManager.OnAnyMediaPropertyChanged += MediaManager_OnAnyMediaPropertyChangedAsync;
+                mediaManager.OnAnyMediaPropertyChanged += MediaManager_OnAnyMediaPropertyChanged;
                 mediaManager.Start();
 
                 Socket.ReconnectionHappened.Subscribe(e => { LastMediaUpdate = null; SendXSOMessage(); });
@@ -96,7 +96,7 @@ namespace XSOMediaManager
             SendXSOMessage();
         }
 
-        private static void MediaManager_OnAnyMediaPropertyChangedAsync(MediaManager.MediaSession sender, Windows.Media.Control.GlobalSystemMediaTransportControlsSessionMediaProperties args)
+        private static void MediaManager_OnAnyMediaPropertyChanged(MediaManager.MediaSession sender, Windows.Media.Control.GlobalSystemMediaTransportControlsSessionMediaProperties args)
         {
             CurrentMedia.title = args.Title;
             CurrentMedia.artist = args.Artist;
