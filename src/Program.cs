@@ -63,7 +63,7 @@ namespace XSOMediaManager
                 });
 
                 // With -editor no process is watched, so only Ctrl+C ends the helper.
-                if (!args.ToList().Contains("-editor"))
+                if (!args.Contains("-editor"))
                 {
                     PollThread = new Thread(() => { XSOProcessThread(exitEvent); }) { IsBackground = true };
                     PollThread.Start();
